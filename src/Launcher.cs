@@ -41,7 +41,8 @@ namespace LifLauncher
         private static string ExtendedPath(string path)
         {
             path = Path.GetFullPath(path);
-            if (path.StartsWith(@"\\?\", StringComparison.Ordinal)) return path;
+            // \\?\ paths exist only on Windows; elsewhere the plain full path is used.
+            if (Path.DirectorySeparatorChar != '\\' || path.StartsWith(@"\\?\", StringComparison.Ordinal)) return path;
             return path.StartsWith(@"\\", StringComparison.Ordinal) ? @"\\?\UNC\" + path.Substring(2) : @"\\?\" + path;
         }
         public static void Atomic(string path, byte[] bytes)

@@ -173,10 +173,12 @@ namespace LifLauncher
                 catch (SocketException) { }
                 catch (IOException) { }
                 catch (ObjectDisposedException) { }
+                // A session that ends after Stop returns to Accept, which then reports "Not listening".
+                catch (InvalidOperationException) { }
             }
             /// <summary>
             /// Stopping the listener and closing the active client unblocks Accept and ReadLine,
-            /// whose socket, IO or disposed exceptions end Serve; Join waits at most three seconds.
+            /// whose socket, IO, disposed or not-listening exceptions end Serve; Join waits at most three seconds.
             /// </summary>
             public void Dispose() { listener.Stop(); if (active != null) active.Close(); worker.Join(3000); }
         }
