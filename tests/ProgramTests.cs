@@ -10,6 +10,12 @@ public class ProgramTests
     static string NewFolder() { return Path.Combine(Path.GetTempPath(), "launcher-tests", Guid.NewGuid().ToString("N")); }
 
     [Fact]
+    public void MainWindowOpensWithTheConfigName()
+    {
+        using (var window = new MainWindow()) Assert.Equal("MivoRa • Launcher", window.Text);
+    }
+
+    [Fact]
     public void SelfTestModePasses()
     {
         string workspace = NewFolder();
