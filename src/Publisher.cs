@@ -8,7 +8,7 @@ public static class Publisher{
         Files.NoLinks(sync); Files.NoLinks(output);
         // A prefix test alone would also reject a sibling such as "sync2", so the separator is
         // appended before comparing.
-        if(output.Equals(sync,StringComparison.OrdinalIgnoreCase) || output.StartsWith(sync.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase)) throw new IOException("Metadata must be outside the client sync folder.");
+        if(output.Equals(sync,StringComparison.OrdinalIgnoreCase) || output.StartsWith(sync.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new IOException("Metadata must be outside the client sync folder.");
         if(version<=0)throw new ArgumentException("The release version must be a positive, increasing integer.");
         using(var rsa=Files.Rsa(privateKey)){
             string embedded=Program.Resource("release-public.xml");

@@ -44,6 +44,9 @@ public class ProgramTests
 
         // The same version again is refused, and so is a tool inside the sync folder.
         Assert.Equal(1, Program.Main(new[] { "--publish", sync, output, "1", key }));
+        // Metadata inside the sync folder is refused before anything is written there.
+        Assert.Equal(1, Program.Main(new[] { "--publish", sync, Path.Combine(sync, "meta"), "2", key }));
+        Assert.False(Directory.Exists(Path.Combine(sync, "meta")));
         File.WriteAllText(Path.Combine(sync, "data", "tool.exe"), "MZ");
         Assert.Equal(1, Program.Main(new[] { "--publish", sync, output, "2", key }));
         Assert.Equal(generation, (string)Files.Xml(File.ReadAllBytes(Path.Combine(output, "current.xml"))).Root.Attribute("generation"));
